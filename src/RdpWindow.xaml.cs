@@ -443,6 +443,7 @@ public partial class RdpWindow
         _loginComplete = true;
         SetStatus("Signed in", "Ok");
         Log("login complete");
+        _ = FitAfterLoginAsync();
 
         var attempt = _connectStarted;
         System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(3)).ContinueWith(_ => Ui(() =>

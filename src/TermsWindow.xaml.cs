@@ -18,7 +18,7 @@ public partial class TermsWindow : Window
 
         if (requireAcceptance)
         {
-            HeaderText.Text = $"Welcome to {Branding.Product}";
+            HeaderText.Text = $"Welcome to {Branding.ProductName}";
             SubText.Text =
                 $"Version {Branding.Version} · {Branding.Company}\n" +
                 "Please read and accept the Terms & Conditions to start using the application.";
@@ -27,7 +27,7 @@ public partial class TermsWindow : Window
         {
             HeaderText.Text = "Terms & Conditions";
             SubText.Text =
-                $"{Branding.Product} {Branding.Version} · {Branding.Copyright}" +
+                $"{Branding.ProductName} {Branding.Version} · {Branding.Copyright}" +
                 (Branding.TermsAccepted ? "\nYou accepted version 1.0 of these terms." : "");
             AgreeCheck.Visibility = Visibility.Collapsed;
             AcceptButton.Visibility = Visibility.Collapsed;
@@ -83,7 +83,7 @@ public partial class TermsWindow : Window
         if (dlg.ShowDialog(this) != true) return;
         // Saves whatever text is shown, so the copy matches the selected tab.
         try { File.WriteAllText(dlg.FileName, LegalText.Text); }
-        catch (Exception ex) { MessageBox.Show(this, ex.Message, Branding.Product, MessageBoxButton.OK, MessageBoxImage.Warning); }
+        catch (Exception ex) { MessageBox.Show(this, ex.Message, Branding.ProductName, MessageBoxButton.OK, MessageBoxImage.Warning); }
     }
 
     private void Window_SourceInitialized(object? sender, EventArgs e) => ThemeManager.ApplyTitleBar(this);

@@ -20,6 +20,15 @@ public sealed class HostKeyMismatchException : Exception
     public string Expected { get; }
     public string Actual   { get; }
     public string KeyType  { get; }
+
+    public HostKeyMismatchException(string expected, string actual, string keyType)
+        : base($"The server's host key changed (expected SHA256:{expected}, got {keyType} SHA256:{actual}). " +
+               "If the server was not reinstalled, someone may be intercepting the connection.")
+    {
+        Expected = expected;
+        Actual   = actual;
+        KeyType  = keyType;
+    }
 }
 
 /// <summary>
