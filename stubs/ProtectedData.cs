@@ -21,7 +21,7 @@ public static class ProtectedData
     {
         var nonce = RandomNumberGenerator.GetBytes(NonceSize);
         var blob = new byte[NonceSize + TagSize + userData.Length];
-        using var gcm = new AesGcm(Key(), TagSize);
+        using var gcm = new AesGcm(Key.Value, TagSize);
         gcm.Encrypt(nonce, userData, blob.AsSpan(NonceSize + TagSize), blob.AsSpan(NonceSize, TagSize), optionalEntropy);
         nonce.CopyTo(blob, 0);
         return blob;
@@ -31,26 +31,24 @@ public static class ProtectedData
     {
         if (encryptedData.Length < NonceSize + TagSize) throw new CryptographicException("The data is not a protected blob.");
         var plain = new byte[encryptedData.Length - NonceSize - TagSize];
-        using var gcm = new AesGcm(Key(), TagSize);
+        using var gcm = new AesGcm(Key.Value, TagSize);
         gcm.Decrypt(encryptedData.AsSpan(0, NonceSize), encryptedData.AsSpan(NonceSize + TagSize),
             encryptedData.AsSpan(NonceSize, TagSize), plain, optionalEntropy);
         return plain;
     }
 
-    private static byte[] Key()
+    /// <summary>Read once per process; made on first use.</summary>
+    private static readonly Lazy<byte[]> Key = new(() =>
     {
-        lock (typeof(ProtectedData))
+        if (!File.Exists(KeyFile))
         {
-            if (!File.Exists(KeyFile))
+            using var file = new FileStream(KeyFile, new FileStreamOptions
             {
-                using var file = new FileStream(KeyFile, new FileStreamOptions
-                {
-                    Mode = FileMode.CreateNew, Access = FileAccess.Write,
-                    UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite
-                });
-                file.Write(RandomNumberGenerator.GetBytes(32));
-            }
-            return File.ReadAllBytes(KeyFile);
+                Mode = FileMode.CreateNew, Access = FileAccess.Write,
+                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite
+            });
+            file.Write(RandomNumberGenerator.GetBytes(32));
         }
-    }
+        return File.ReadAllBytes(KeyFile);
+    });
 }
