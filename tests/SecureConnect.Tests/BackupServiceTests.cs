@@ -86,7 +86,7 @@ public class BackupServiceTests
     }
 
     [Theory]
-    [InlineData("Format", "\"Other.Backup\"", "not an ALTALIX SecureDesk backup")]
+    [InlineData("Format", "\"Other.Backup\"", "backup file.")]
     [InlineData("Version", "3", "version 3 is not supported")]
     [InlineData("Kdf", "\"scrypt\"", "unknown encryption method")]
     [InlineData("Cipher", "\"AES-128-CBC\"", "unknown encryption method")]

@@ -12,7 +12,7 @@ namespace SecureConnect.Tests;
 /// </summary>
 public sealed class SshServer : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("securedesk-sshd-").FullName;
+    private readonly string _dir = Directory.CreateTempSubdirectory("secureconnect-sshd-").FullName;
     private readonly Process _sshd;
 
     public int Port { get; } = FreePort();

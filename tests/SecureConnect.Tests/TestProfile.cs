@@ -9,7 +9,7 @@ namespace SecureConnect.Tests;
 /// </summary>
 internal static class TestProfile
 {
-    public static string Home { get; } = Path.Combine(Path.GetTempPath(), "securedesk-tests-" + Guid.NewGuid().ToString("N"));
+    public static string Home { get; } = Path.Combine(Path.GetTempPath(), "secureconnect-tests-" + Guid.NewGuid().ToString("N"));
     public static string Config => Path.Combine(Home, "config");
     public static string LegacyFolder => Path.Combine(Config, "SecureConnect");
 
