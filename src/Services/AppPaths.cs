@@ -37,7 +37,13 @@ public static class AppPaths
             // the first success it is a no-op on every call.
             if (Directory.Exists(Root) || !Directory.Exists(LegacyRoot)) return;
             try { Directory.Move(LegacyRoot, Root); }
-            catch (IOException) { CopyDirectory(LegacyRoot, Root); }   // fall back to copy if move isn't possible
+            catch (IOException)
+            {
+                // Fall back to copy if move isn't possible; a copy that fails partway is removed so
+                // no half-filled folder is taken for migrated data.
+                try { CopyDirectory(LegacyRoot, Root); }
+                catch { if (Directory.Exists(Root)) Directory.Delete(Root, recursive: true); throw; }
+            }
             MigrationNotice = $"Your saved data was moved from {LegacyRoot} to {Root}.";
         }
         catch (Exception ex)

@@ -246,14 +246,15 @@ public static class BackupService
             }
 
             // CopyTunnels deep-copies the tunnel rules and moves their RDP passwords into
-            // RdpPasswords, keyed by rule Id, for Merge to re-protect.
+            // RdpPasswords, keyed by rule Id, for Merge to re-protect; the map is written only
+            // with includePassphrases, like the other secrets.
             payload.Servers.Add(new BackupEntry
             {
                 Name = p.Name, Host = p.Host, Port = p.Port, Username = p.Username,
                 PrivateKey = privateKey, KeyName = p.KeyName, Passphrase = passphrase,
                 HostKeyFingerprint = p.HostKeyFingerprint, HostKeyType = p.HostKeyType,
                 Tunnels = CopyTunnels(p.Tunnels, out var tunnelPasswords),
-                RdpPasswords = tunnelPasswords
+                RdpPasswords = includePassphrases ? tunnelPasswords : null
             });
         }
 

@@ -80,7 +80,9 @@ public class BackupServiceTests
         BackupService.Export(file, new[] { Server("good.example") }, Password, includePassphrases: false, new[] { Desktop() });
 
         var payload = BackupService.Read(file, Password);
-        Assert.Null(Assert.Single(payload.Servers).Passphrase);
+        var entry = Assert.Single(payload.Servers);
+        Assert.Null(entry.Passphrase);
+        Assert.Null(entry.RdpPasswords);
         Assert.Null(Assert.Single(payload.RdpConnections!).ProtectedPassword);
         Assert.Null(payload.RdpConnectionPasswords);
     }
