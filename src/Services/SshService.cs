@@ -61,7 +61,7 @@ public sealed class SshService : IDisposable
                 ? new PrivateKeyFile(ms)
                 : new PrivateKeyFile(ms, passphrase);
             var algo      = file.Key.ToString();
-            (file as IDisposable)?.Dispose();
+            file.Dispose();
             return new KeyInspection(true, false, algo, null);
         }
         catch (SshPassPhraseNullOrEmptyException)
@@ -214,7 +214,7 @@ public sealed class SshService : IDisposable
         catch
         {
             try { client.RemoveForwardedPort(port); } catch { }
-            (port as IDisposable)?.Dispose();
+            port.Dispose();
             throw;
         }
         AppLog.Write($"Tunnel started {rule.Kind} {rule.Route}");
@@ -227,7 +227,7 @@ public sealed class SshService : IDisposable
         // disposed.
         try { if (fp.IsStarted) fp.Stop(); } catch { }
         try { _client?.RemoveForwardedPort(fp); } catch { }
-        (fp as IDisposable)?.Dispose();
+        fp.Dispose();
     }
 
     /// <summary>Raised when an established connection drops (keepalive timeout, network change, sshd
@@ -259,7 +259,7 @@ public sealed class SshService : IDisposable
                 }
             }
             catch (Exception ex) { AppLog.Write("Background disconnect: " + ex.Message); }
-            finally { (key as IDisposable)?.Dispose(); }
+            finally { key?.Dispose(); }
         });
     }
 
@@ -278,7 +278,7 @@ public sealed class SshService : IDisposable
         DisposeKey();
     }
 
-    private void DisposeKey() { (_keyFile as IDisposable)?.Dispose(); _keyFile = null; }
+    private void DisposeKey() { _keyFile?.Dispose(); _keyFile = null; }
 
     public void Dispose() => Disconnect();
 }
