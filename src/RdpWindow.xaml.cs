@@ -65,10 +65,10 @@ public partial class RdpWindow
         public RdpAxHost(string clsid) : base(clsid) { }
     }
 
-    private readonly RdpTarget _rule;
+    private readonly RdpTarget _target;
 
     /// <summary>The remote PC this window is connected to.</summary>
-    public RdpTarget Target => _rule;
+    public RdpTarget Target => _target;
 
     private RdpAxHost? _ax;
     private dynamic? _rdp;
@@ -78,7 +78,7 @@ public partial class RdpWindow
     private readonly DispatcherTimer _resizeTimer = new() { Interval = TimeSpan.FromMilliseconds(900) };
     private bool _dynamicResizeFailed;
     private bool _loginComplete;
-    private (int, int) _sessionSize;
+    private (int width, int height) _sessionSize;
     private bool _connected;
     private int _zeroTicks;
     private bool _userDisconnect;
@@ -90,7 +90,7 @@ public partial class RdpWindow
     public RdpWindow(RdpTarget target, string? titleSuffix = null)
     {
         InitializeComponent();
-        _rule = target;
+        _target = target;
         Title = $"{target.Name}{titleSuffix} – Remote Desktop – ALTALIX SecureDesk";
         TitleText.Text = target.Name + titleSuffix;
         StatusText.Text = target.Route;
@@ -211,26 +211,26 @@ public partial class RdpWindow
 
         var (width, height) = ViewerPixelSize();
         _sessionSize = (width, height);
-        bool useNla = _rule.UseNla;
-        int authLevel = _rule.AuthenticationLevel;
+        bool useNla = _target.UseNla;
+        int authLevel = _target.AuthenticationLevel;
 
-        rdp.Server = _rule.Host;
+        rdp.Server = _target.Host;
         // Set right after Server; if no settings interface accepts the port, this throws and
         // StartSession shows the start-failed overlay instead of connecting.
-        SetPortVerified(rdp, _rule.Port);
-        if (!string.IsNullOrEmpty(_rule.Username))
+        SetPortVerified(rdp, _target.Port);
+        if (!string.IsNullOrEmpty(_target.Username))
         {
             // Domain\user needs the split form so Windows parses the right account.
-            var backslash = _rule.Username.IndexOf('\\');
+            var backslash = _target.Username.IndexOf('\\');
             if (backslash > 0)
             {
-                string domain = _rule.Username[..backslash];
+                string domain = _target.Username[..backslash];
                 Try("Domain", () => rdp.Domain = domain);
-                rdp.UserName = _rule.Username[(backslash + 1)..];
+                rdp.UserName = _target.Username[(backslash + 1)..];
             }
             else
             {
-                rdp.UserName = _rule.Username;
+                rdp.UserName = _target.Username;
             }
         }
 
@@ -259,11 +259,11 @@ public partial class RdpWindow
         TryAny("KeyboardHookMode", () => rdp.SecuredSettings3.KeyboardHookMode = 1,
             () => rdp.SecuredSettings2.KeyboardHookMode = 1);
 
-        if (!string.IsNullOrEmpty(_rule.ProtectedPassword))
+        if (!string.IsNullOrEmpty(_target.ProtectedPassword))
         {
             try
             {
-                var password = KeyVault.Unprotect(_rule.ProtectedPassword);
+                var password = KeyVault.Unprotect(_target.ProtectedPassword);
                 ((IMsTscNonScriptable)rdp).SetClearTextPassword(password);
             }
             catch (Exception ex) { Log("password not applied: " + ex.Message); }
@@ -284,7 +284,7 @@ public partial class RdpWindow
         ReconnectButton.Visibility = Visibility.Collapsed;
         FitButton.Visibility = Visibility.Collapsed;
         SetStatus("Connecting…", "Warn");
-        Log($"connecting to {_rule.Host}:{_rule.Port} ({width}x{height}, user {(_rule.Username ?? "-")}, NLA {useNla}, {_rule.Route})");
+        Log($"connecting to {_target.Host}:{_target.Port} ({width}x{height}, user {(_target.Username ?? "-")}, NLA {useNla}, {_target.Route})");
         rdp.Connect();
 
         _timer.Start();
@@ -542,7 +542,7 @@ public partial class RdpWindow
 
         var (width, height) = ViewerPixelSize();
         // Without force, a resize is sent only when the pixel size actually changed.
-        if (!force && width == _sessionSize.Item1 && height == _sessionSize.Item2)
+        if (!force && width == _sessionSize.width && height == _sessionSize.height)
         {
             return;
         }
@@ -589,9 +589,9 @@ public partial class RdpWindow
             2308 or 264 when _connected =>
                 "The connection was interrupted (the server restarted Remote Desktop, or the network dropped). Click Reconnect.",
             516 or 1028 or 3332 or 2308 or 264 =>
-                _rule.ViaTunnel
+                _target.ViaTunnel
                     ? "The tunnel did not reach the remote desktop. Check the server is still connected in SecureDesk, the tunnel is running, and xrdp is running on the server (Set up Remote Desktop…)."
-                    : $"Could not reach {_rule.Host}:{_rule.Port}. Check the address/port, that Remote Desktop is enabled there, and that a firewall allows it from this PC.",
+                    : $"Could not reach {_target.Host}:{_target.Port}. Check the address/port, that Remote Desktop is enabled there, and that a firewall allows it from this PC.",
             2055 or 2567 or 2823 or 3591 or 7943 =>
                 "Sign-in was rejected – check the username/password.",
             _ => _connected ? "The connection dropped." : "The remote desktop did not accept the connection."
@@ -691,7 +691,7 @@ public partial class RdpWindow
 
     private void SetStatus(string text, string brushKey)
     {
-        StatusText.Text = text + " · " + _rule.Route;
+        StatusText.Text = text + " · " + _target.Route;
         StatusDot.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, brushKey);
         // The Disconnect button is disabled only by the exact status text "Disconnected".
         DisconnectButton.IsEnabled = text != "Disconnected";
@@ -724,7 +724,7 @@ public partial class RdpWindow
     {
         try
         {
-            RdpService.Launch(_rule);
+            RdpService.Launch(_target);
         }
         catch (Exception ex)
         {
@@ -770,7 +770,7 @@ public partial class RdpWindow
     /// </summary>
     private void Ui(Action a) => Dispatcher.InvokeAsync(a);
 
-    private void Log(string message) => AppLog.Write($"[RDP {_rule.Name}] {message}");
+    private void Log(string message) => AppLog.Write($"[RDP {_target.Name}] {message}");
 
     /// <summary>Applies a COM property, ignoring controls that don't support it.</summary>
     private void Try(string name, Action set)
