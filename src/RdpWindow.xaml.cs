@@ -409,7 +409,7 @@ public partial class RdpWindow
 
         // Once the session has settled, turn on scaling and size the desktop to the viewer.
         var sizeAttempt = _connectStarted;
-        System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(4)).ContinueWith(_ => Ui(() =>
+        Task.Delay(TimeSpan.FromSeconds(4)).ContinueWith(_ => Ui(() =>
         {
             if (sizeAttempt != _connectStarted || _ended || _rdp is null) return;
             dynamic rdp = _rdp;
@@ -423,7 +423,7 @@ public partial class RdpWindow
 
         // Servers that never report a login still get the fit button after a while.
         var attempt = _connectStarted;
-        System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(12)).ContinueWith(_ => Ui(() =>
+        Task.Delay(TimeSpan.FromSeconds(12)).ContinueWith(_ => Ui(() =>
         {
             // After 12 s without a login event the session is treated as signed in, so later code
             // that waits for _loginComplete still runs.
@@ -446,7 +446,7 @@ public partial class RdpWindow
         _ = FitAfterLoginAsync();
 
         var attempt = _connectStarted;
-        System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(3)).ContinueWith(_ => Ui(() =>
+        Task.Delay(TimeSpan.FromSeconds(3)).ContinueWith(_ => Ui(() =>
         {
             if (attempt == _connectStarted) UpdateFitButton();
         }));
@@ -493,13 +493,13 @@ public partial class RdpWindow
     /// <summary>
     /// Two delayed resizes after login, skipped once a newer connection attempt has started.
     /// </summary>
-    private async System.Threading.Tasks.Task FitAfterLoginAsync()
+    private async Task FitAfterLoginAsync()
     {
         var attempt = _connectStarted;
-        await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(1.5));
+        await Task.Delay(TimeSpan.FromSeconds(1.5));
         if (attempt != _connectStarted) return;
         ResizeSession(true);
-        await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(3));
+        await Task.Delay(TimeSpan.FromSeconds(3));
         if (attempt != _connectStarted) return;
         ResizeSession(true);
     }

@@ -81,8 +81,8 @@ public static class Branding
     {
         // Prefers the entry assembly so the running executable's version is reported, and falls
         // back to this assembly when GetEntryAssembly returns null.
-        var asm = System.Reflection.Assembly.GetEntryAssembly() ?? typeof(Branding).Assembly;
-        var attr = asm.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        var asm = Assembly.GetEntryAssembly() ?? typeof(Branding).Assembly;
+        var attr = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         if (!string.IsNullOrEmpty(attr))
         {
             // Strips build metadata: "1.2.3+abc" yields "1.2.3"; a string starting with '+' is
