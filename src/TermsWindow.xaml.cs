@@ -28,7 +28,7 @@ public partial class TermsWindow : Window
             HeaderText.Text = "Terms & Conditions";
             SubText.Text =
                 $"{Branding.ProductName} {Branding.Version} · {Branding.Copyright}" +
-                (Branding.TermsAccepted ? "\nYou accepted version 1.0 of these terms." : "");
+                (Branding.TermsAccepted ? $"\nYou accepted version {Branding.TermsVersion} of these terms." : "");
             AgreeCheck.Visibility = Visibility.Collapsed;
             AcceptButton.Visibility = Visibility.Collapsed;
             DeclineButton.Visibility = Visibility.Collapsed;
